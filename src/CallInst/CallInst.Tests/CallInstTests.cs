@@ -101,6 +101,15 @@ namespace CallInst.Tests
         }
 
         [Fact]
+        public void Ret_AfterApp_IsNotItsParameter() {
+            string dir = Folder("t_retapp", "a.bat", "@echo off\necho [%*] > a.txt\n", "b.bat", "@echo off\necho ran > b.txt\n");
+            var (code, _) = Run("/log", NewLog("retapp.log"), "/app", "t_retapp\\a.bat", "/ret", "30", "/app", "t_retapp\\b.bat");
+            Assert.Equal(30, code);
+            Assert.Equal("[]", Text(dir, "a.txt"));
+            Assert.Equal("ran", Text(dir, "b.txt"));
+        }
+
+        [Fact]
         public void Hide_StillRunsBat_AndLogsItsReturnCode() {
             string dir = Folder("t_hide", "a.bat", "@echo off\necho ran > ran.txt\nexit /b 5\n");
             Run("/log", NewLog("hide.log"), "/hide", "/app", "t_hide\\a.bat");

@@ -126,6 +126,7 @@ namespace CallInst
                                 case "/log":
                                 case "/hide":
                                 case "/viewlog":
+                                case "/ret":
                                     break;
                                 default:
                                     gLaunchApp[gi].Param = args[++i];
