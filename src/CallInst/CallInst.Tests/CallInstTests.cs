@@ -85,9 +85,10 @@ namespace CallInst.Tests
         [Fact]
         public void Log_GoesToGivenPath_ElseToDefaultInCreatedFolder() {
             Folder("t_log", "a.bat", "@echo off\n");
-            if (File.Exists(Path.Combine(driveC, "given.log"))) File.Delete(Path.Combine(driveC, "given.log"));
+            string given = Path.Combine(driveC, "given.log");
+            if (File.Exists(given)) File.Delete(given);
             Run("/log", "C:\\given.log", "/app", "t_log\\a.bat");
-            Assert.Contains("Executing App(0)", File.ReadAllText(Path.Combine(driveC, "given.log")));
+            Assert.Contains("Executing App(0)", File.ReadAllText(given));
             if (Directory.Exists(logDir)) Directory.Delete(logDir, true);
             Run("/app", "t_log\\a.bat");
             Assert.Contains("Executing App(0)", Log("callinst.log"));
