@@ -34,7 +34,7 @@ namespace CallInst
             //First loop for scaning log file name
             for (int j = 0; j < args.Length; j++ ) {
                 if (args[j] == "/log") {
-                    logfullpathname = args[j = j + 1];
+                    logfullpathname = args[++j];
                     bLog = true;
                     ParsingFullPathName(logfullpathname);
                 }
