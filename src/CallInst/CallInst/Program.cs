@@ -44,10 +44,10 @@ namespace CallInst
             //1. force set working directory to current .exe folder, for conforming with /app parsing difference with vs debugging     
             string fullpath = Process.GetCurrentProcess().MainModule.FileName;
             //2. if callinst.exe is owned by support tool for local logging, make sure log folder has been created in target system
-            var sattrd = new System.IO.DirectoryInfo("c:\\system.sav\\logs");
-            if (!sattrd.Exists) {
-                sattrd.Create();
-                sattrd.Attributes = FileAttributes.Hidden;
+            var logdir = new System.IO.DirectoryInfo("c:\\system.sav\\logs");
+            if (!logdir.Exists) {
+                logdir.Create();
+                logdir.Attributes = FileAttributes.Hidden;
             }
             //3.  Get information and ready to parsing full path
             string workdir = Directory.GetCurrentDirectory();
