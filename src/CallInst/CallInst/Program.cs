@@ -98,7 +98,7 @@ namespace CallInst
                         }
                         if (bLog) LogAppend(false, logfullpathname, "Parsing /app parameter: " + args[i + 1]);
                         //----errorhandling
-                        if (gi >= 32) {
+                        if (gi >= gLaunchApp.Length) {
                             if (bLog) {
                                 LogAppend(false, logfullpathname, "Exceed Max. App Launch Number = " + i + "!!");
                                 OpenLog(logfullpathname);
